@@ -267,8 +267,9 @@ internal static class Setup
 
     static void CreateShortcut(string linkPath, string target, string workingDir)
     {
-        // Late binding through the WScript.Shell ProgID means no interop assembly is needed.
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
+        // Late binding means no interop assembly is needed: WScript.Shell comes from an assembly
+        // named WScript when one can be loaded, else from its ProgID.
+        Type t = Type.GetType("WScript.Shell, WScript") ?? Type.GetTypeFromProgID("WScript.Shell");
         object shell = Activator.CreateInstance(t);
         object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { linkPath });
         Type st = sc.GetType();
